@@ -310,7 +310,7 @@ public sealed class EditorController
 
         return Tool switch
         {
-            EditorTool.Select => ShapeAt(p, tolerance) is null ? EditorCursor.Default : EditorCursor.Move,
+            EditorTool.Select => ShapeAt(p, tolerance) is null ? EditorCursor.Arrow : EditorCursor.Move,
             EditorTool.Text => ShapeAt(p, tolerance) is TextShape ? EditorCursor.Move : EditorCursor.IBeam,
             _ => EditorCursor.Cross,
         };
@@ -486,12 +486,13 @@ public sealed class EditorController
     private Box MoveInsideImage(Box box)
     {
         var image = Canvas;
-        var moved = box;
         // The upper bound is kept at least the image origin, so a box wider than the image pins to
         // the left edge instead of giving Clamp an inverted range.
-        moved.X = Math.Clamp(box.X, image.X, Math.Max(image.X, image.Right - box.Width));
-        moved.Y = Math.Clamp(box.Y, image.Y, Math.Max(image.Y, image.Bottom - box.Height));
-        return moved;
+        return box with
+        {
+            X = Math.Clamp(box.X, image.X, Math.Max(image.X, image.Right - box.Width)),
+            Y = Math.Clamp(box.Y, image.Y, Math.Max(image.Y, image.Bottom - box.Height)),
+        };
     }
 
     /* ---------------- selection edits ---------------- */
