@@ -151,11 +151,11 @@ public partial class App : Application, LorroNia.Settings.ISettingsHost
         // to an older version: say what changed, and leave if they don't want it.
         var window = new LicenceAgreementWindow(_settings.AcceptedLicenceAgreement != null);
         window.ShowDialog();
-        Log.Info("Licence agreement 2026-10-27: " + (window.Agreed ? "agreed" : "declined, exiting"));
+        Log.Info($"Licence agreement {LicenceAgreement.Version}: " + (window.Agreed ? "agreed" : "declined, exiting"));
         if (!window.Agreed) return false;
         // The accepted version is saved only after an explicit agreement, so closing the dialog
         // any other way asks again next launch.
-        _settings.AcceptedLicenceAgreement = "2026-10-27";
+        _settings.AcceptedLicenceAgreement = LicenceAgreement.Version;
         _settingsStore.Save(_settings);
         return true;
     }
@@ -354,7 +354,7 @@ public partial class App : Application, LorroNia.Settings.ISettingsHost
     private void RemindAboutTrial()
     {
         var state = _license.State;
-        if (state.Mode == LicenseMode.Ended)
+        if (state.Mode == LicenseMode.Locked)
             _tray?.ShowToast("LorroNia trial ended", "Right-click the LorroNia icon and choose Activate to keep taking screenshots.");
         else if (state.Mode == LicenseMode.Trial && state.DaysLeft is <= 3 or 14)
             _tray?.ShowToast("LorroNia free trial", state.Summary + ". Right-click the LorroNia icon to activate.");
