@@ -21,7 +21,8 @@ public abstract record Shape
 
     /// <summary>
     /// The footprint, derived, so never stored. A box shape's is its box, with no room for the
-    /// stroke, so a click never counts as big enough to make a shape.
+    /// stroke, so a click never counts as big enough to make a shape. The JSON serialiser reads
+    /// attributes from each override, not from here, so every override repeats the JsonIgnore.
     /// </summary>
     [JsonIgnore] public abstract Box Bounds { get; }
 
@@ -37,7 +38,7 @@ public sealed record RectShape : Shape, IBoxShape
     public double Opacity { get; init; }
     public double CornerRadius { get; init; }
 
-    public override Box Bounds => Box;
+    [JsonIgnore] public override Box Bounds => Box;
     public override Shape Move(double dx, double dy) => this with { Box = Box.Offset(dx, dy) };
     public Shape WithBox(Box box) => this with { Box = box };
 }
@@ -50,7 +51,7 @@ public sealed record ArrowShape : Shape
     public double HeadSize { get; init; }
 
     /// <summary>The line's box, widened by half the head so that the whole arrowhead is inside.</summary>
-    public override Box Bounds => Box.FromPoints(Start, End).Inflate(Math.Max(Thickness, HeadSize) / 2);
+    [JsonIgnore] public override Box Bounds => Box.FromPoints(Start, End).Inflate(Math.Max(Thickness, HeadSize) / 2);
     public override Shape Move(double dx, double dy) => this with { Start = Start.Offset(dx, dy), End = End.Offset(dx, dy) };
 }
 
@@ -72,7 +73,7 @@ public sealed record TextShape : Shape
     /// An estimate from the font size, so the model needs no text layout: "Hi" at size 20 is
     /// 24 wide and 26 high, and a background adds a margin on every side.
     /// </summary>
-    public override Box Bounds
+    [JsonIgnore] public override Box Bounds
     {
         get
         {
@@ -94,7 +95,7 @@ public sealed record StepShape : Shape
     /// <summary>The circle's diameter.</summary>
     public double Size { get; init; }
 
-    public override Box Bounds => new(Centre.X - Size / 2, Centre.Y - Size / 2, Size, Size);
+    [JsonIgnore] public override Box Bounds => new(Centre.X - Size / 2, Centre.Y - Size / 2, Size, Size);
     public override Shape Move(double dx, double dy) => this with { Centre = Centre.Offset(dx, dy) };
 }
 
@@ -105,7 +106,7 @@ public sealed record RedactShape : Shape, IBoxShape
     public RedactMode Mode { get; init; }
     public int BlockSize { get; init; }
 
-    public override Box Bounds => Box;
+    [JsonIgnore] public override Box Bounds => Box;
     public override Shape Move(double dx, double dy) => this with { Box = Box.Offset(dx, dy) };
     public Shape WithBox(Box box) => this with { Box = box };
 }
