@@ -5,6 +5,7 @@ using System.Windows.Threading;
 using LorroNia.Capture;
 using LorroNia.Infrastructure;
 using LorroNia.Library;
+using CaptureMode = LorroNia.Capture.CaptureMode;
 
 namespace LorroNia.Overlay;
 
@@ -94,13 +95,13 @@ internal sealed class OverlaySession
     public nint CursorHandle { get; private set; } = Gdi.LoadCursor(0, IdcCross);
 
     /// <summary>
-    /// Shown in Region/CustomArea while nothing is settled; a pending Flash keeps it up after
+    /// Shown in Region while nothing is settled; a pending Flash keeps it up after
     /// settling so the copied-colour label stays visible.
     /// </summary>
     public bool ShowMagnifier =>
-        Mode is CaptureMode.Region or CaptureMode.CustomArea
+        Mode is CaptureMode.Region
         && !CursorOverToolbar
-        && (Selection.Phase is SelectionPhase.None or SelectionPhase.Drawing or SelectionPhase.Resizing || Flash is not null);
+        && (Selection.Phase is SelectionPhase.Idle or SelectionPhase.Drawing or SelectionPhase.Resizing || Flash is not null);
 
     // Called once the monitors are known but before anything spends time on capture, so the windows exist
     // and WM_PAINT and mouse messages can already be routed; Show then has both the frozen surface and
@@ -366,7 +367,7 @@ internal sealed class OverlaySession
         // Drawing with no rectangle yet still hovers, so a press that never became a drag can pick
         // a target.
         bool drawing = Selection.Phase == SelectionPhase.Drawing && !Selection.Selection.HasValue;
-        if (Selection.Phase != SelectionPhase.None && !drawing || CursorOverToolbar || _browsers == null)
+        if (Selection.Phase != SelectionPhase.Idle && !drawing || CursorOverToolbar || _browsers == null)
         {
             HoverTarget = null;
             return;
