@@ -1,0 +1,101 @@
+using LorroNia.Editor;
+using LorroNia.Settings;
+
+namespace LorroNia.Tests;
+
+public sealed class SettingsStoreTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("lorronia-settings-").FullName;
+
+    // A folder that doesn't exist yet, as on the first run.
+    private string FilePath => Path.Combine(_folder, "LorroNia", "settings.json");
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public void FirstRunHookSavesStartWithWindowsOverTheDefaults()
+    {
+        // Program's first-run hook: load before any file exists, turn one setting on, save.
+        var store = new SettingsStore(FilePath);
+        var settings = store.Load();
+        Assert.Equal("PrintScreen", settings.Hotkey);
+        Assert.False(settings.StartWithWindows);
+        settings.StartWithWindows = true;
+        store.Save(settings);
+
+        var loaded = new SettingsStore(FilePath).Load();
+        Assert.True(loaded.StartWithWindows);
+        Assert.Equal("PrintScreen", loaded.Hotkey);
+    }
+
+    [Fact]
+    public void SaveThenLoadKeepsEveryKindOfValue()
+    {
+        var store = new SettingsStore(FilePath);
+        var settings = new AppSettings
+        {
+            Hotkey = "Ctrl+Shift+S",
+            DefaultDelaySeconds = 5,
+            AcceptedLicenceAgreement = "2026-10-27",
+            SaveFolder = Path.Combine(_folder, "Shots"),
+            FileNamePattern = "Shot {time}",
+            Theme = AppTheme.Dark,
+        };
+        settings.ToolStyles[nameof(EditorTool.Redact)] = new ToolStyle { Color = "#00FF00", RedactMode = RedactMode.Solid, TextBackground = "#000000" };
+        store.Save(settings);
+
+        var loaded = store.Load();
+        Assert.Equal(("Ctrl+Shift+S", 5, "2026-10-27", settings.SaveFolder, "Shot {time}", AppTheme.Dark),
+            (loaded.Hotkey, loaded.DefaultDelaySeconds, loaded.AcceptedLicenceAgreement, loaded.SaveFolder, loaded.FileNamePattern, loaded.Theme));
+        Assert.Equal(settings.ToolStyles[nameof(EditorTool.Redact)], loaded.StyleFor(EditorTool.Redact));
+    }
+
+    [Fact]
+    public void BrokenFileIsReportedAndLeftAlone()
+    {
+        var store = new SettingsStore(FilePath);
+        store.Save(new AppSettings { Hotkey = "F9" });
+        const string broken = "{ \"Hotkey\": \"F9\", ";
+        File.WriteAllText(FilePath, broken);
+
+        Assert.False(store.TryReload(out var fresh, out var problem));
+        Assert.Null(fresh);
+        Assert.False(string.IsNullOrWhiteSpace(problem));
+        // At startup the same file gives the defaults, and the user's file stays for them to mend.
+        Assert.Equal("PrintScreen", store.Load().Hotkey);
+        Assert.Equal(broken, File.ReadAllText(FilePath));
+    }
+
+    [Fact]
+    public void HandEditedOutOfRangeValuesAreRepaired()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        File.WriteAllText(FilePath, """
+            { "Hotkey": " ", "DefaultDelaySeconds": 99, "SaveFolder": null, "FileNamePattern": "",
+              "Theme": 7, "ToolStyles": { "Arrow": null, "Text": { "FontSize": 30 } } }
+            """);
+
+        Assert.True(new SettingsStore(FilePath).TryReload(out var settings, out _));
+        var defaults = new AppSettings();
+        Assert.Equal((defaults.Hotkey, AppSettings.MaxDelaySeconds, defaults.SaveFolder, defaults.FileNamePattern, AppTheme.System),
+            (settings.Hotkey, settings.DefaultDelaySeconds, settings.SaveFolder, settings.FileNamePattern, settings.Theme));
+        Assert.Equal(["Text"], settings.ToolStyles.Keys);
+
+        settings.DefaultDelaySeconds = -3;
+        settings.Normalize();
+        Assert.Equal(0, settings.DefaultDelaySeconds);
+    }
+
+    [Fact]
+    public void SavedStyleWinsOverTheToolsDefault()
+    {
+        var settings = new AppSettings();
+        var highlighter = settings.StyleFor(EditorTool.Highlight);
+        Assert.NotEqual(new ToolStyle(), highlighter);
+
+        var saved = highlighter with { Color = "#34C759" };
+        settings.ToolStyles[nameof(EditorTool.Highlight)] = saved;
+        Assert.Same(saved, settings.StyleFor(EditorTool.Highlight));
+        Assert.Equal(new ToolStyle(), settings.StyleFor(EditorTool.Arrow));
+    }
+}
