@@ -78,7 +78,7 @@ public static class Flattener
         return annotated;
     }
 
-    private static BitmapSource BurnInRedactions(BitmapSource original, System.Collections.Generic.IReadOnlyList<RedactShape> redactions)
+    internal static BitmapSource BurnInRedactions(BitmapSource original, System.Collections.Generic.IReadOnlyList<RedactShape> redactions)
     {
         // Redaction works on pixel data directly, so it works on a 32bpp BGRA copy
         // rather than the capture's own format whatever that happens to be.
