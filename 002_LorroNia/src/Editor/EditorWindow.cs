@@ -49,7 +49,7 @@ public sealed class EditorWindow : Window
     /// </summary>
     private PixelRect _shown;
 
-    /// <summary>The capture with the current redactions burned in, rebuilt when they change.</summary>
+    /// <summary>The last redactions burned in for the view, and the picture they gave.</summary>
     private (List<RedactShape> Redactions, BitmapSource Picture)? _preview;
 
     private TextBox? _textBox;
@@ -546,10 +546,7 @@ public sealed class EditorWindow : Window
 
     // -- View ---------------------------------------------------------
 
-    /// <summary>
-    /// The picture as it will be saved, uncropped: the capture with its redactions burned in, the
-    /// annotations over it, then the selection's handles and the crop.
-    /// </summary>
+    /// <summary>The capture with the state's redactions burned in, made anew only when they change.</summary>
     private BitmapSource Picture(EditorState state)
     {
         var redactions = state.Shapes.OfType<RedactShape>().ToList();
@@ -560,6 +557,10 @@ public sealed class EditorWindow : Window
         return picture;
     }
 
+    /// <summary>
+    /// The picture as it will be saved, uncropped: the capture with its redactions burned in, the
+    /// annotations over it, then the crop and the selection's handles.
+    /// </summary>
     private void Render(DrawingContext dc)
     {
         var state = _controller.State;
