@@ -4,8 +4,8 @@ using System.Text;
 namespace LorroNia.Capture;
 
 /// <summary>
-/// The Win32 calls of the capture side: monitors, top-level windows, the global hotkey and the
-/// cursor. Names follow the Windows API. The declarations compile anywhere but only run on Windows.
+/// The Win32 calls of the capture side: monitors, top-level windows, the global hotkey, the
+/// cursor, the screen grab and the clipboard. Names follow the Windows API. The declarations compile anywhere but only run on Windows.
 /// </summary>
 internal static class NativeMethods
 {
@@ -63,6 +63,38 @@ internal static class NativeMethods
         public uint biClrImportant;
     }
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct CURSORINFO
+    {
+        public int cbSize;
+        public int flags;
+        public nint hCursor;
+        public POINT ptScreenPos;
+    }
+
+    /// <summary>GetIconInfo makes both bitmaps for the caller, who deletes them.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ICONINFO
+    {
+        public int fIcon;
+        public int xHotspot;
+        public int yHotspot;
+        public nint hbmMask;
+        public nint hbmColor;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct BITMAP
+    {
+        public int bmType;
+        public int bmWidth;
+        public int bmHeight;
+        public int bmWidthBytes;
+        public ushort bmPlanes;
+        public ushort bmBitsPixel;
+        public nint bmBits;
+    }
+
     public delegate bool MonitorEnumProc(nint hMonitor, nint hdc, ref RECT rect, nint data);
 
     public delegate bool EnumWindowsProc(nint hwnd, nint lParam);
@@ -75,6 +107,7 @@ internal static class NativeMethods
     public const int GWL_EXSTYLE = -20;
     public const int WS_EX_TRANSPARENT = 0x20;
     public const int WS_EX_TOOLWINDOW = 0x80;
+    public const int WS_EX_NOACTIVATE = 0x08000000;
     public const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
     public const int DWMWA_CLOAKED = 14;
 
@@ -92,6 +125,14 @@ internal static class NativeMethods
     public const int VK_MENU = 0x12;
     public const int VK_LWIN = 0x5B;
     public const int VK_RWIN = 0x5C;
+
+    /// <summary>A BitBlt flag that takes in layered windows, such as menus, tooltips and shadows.</summary>
+    public const int CAPTUREBLT = 0x40000000;
+    public const int CURSOR_SHOWING = 1;
+    public const uint DI_NORMAL = 3;
+    public const uint CF_DIB = 8;
+    public const uint CF_UNICODETEXT = 13;
+    public const uint GMEM_MOVEABLE = 2;
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -125,6 +166,9 @@ internal static class NativeMethods
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
     public static extern nint GetWindowLongPtr(nint hWnd, int nIndex);
 
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+    public static extern nint SetWindowLongPtr(nint hWnd, int nIndex, nint dwNewLong);
+
     /// <summary>Returns an HRESULT; 0 is success.</summary>
     [DllImport("dwmapi.dll")]
     public static extern int DwmGetWindowAttribute(nint hwnd, int dwAttribute, out int pvAttribute, int cbAttribute);
@@ -132,6 +176,10 @@ internal static class NativeMethods
     /// <summary>Returns an HRESULT; 0 is success.</summary>
     [DllImport("dwmapi.dll")]
     public static extern int DwmGetWindowAttribute(nint hwnd, int dwAttribute, out RECT pvAttribute, int cbAttribute);
+
+    /// <summary>Waits for the next frame the desktop composes.</summary>
+    [DllImport("dwmapi.dll")]
+    public static extern int DwmFlush();
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -181,4 +229,64 @@ internal static class NativeMethods
 
     [DllImport("gdi32.dll")]
     public static extern nint CreateDIBSection(nint hdc, ref BITMAPINFOHEADER pbmi, uint usage, out nint ppvBits, nint hSection, uint offset);
+
+    /// <summary>With no window, the DC of the whole virtual screen, in screen coordinates.</summary>
+    [DllImport("user32.dll")]
+    public static extern nint GetDC(nint hWnd);
+
+    [DllImport("user32.dll")]
+    public static extern int ReleaseDC(nint hWnd, nint hDC);
+
+    /// <summary>GDI batches drawing calls; this runs them before the bits are read.</summary>
+    [DllImport("gdi32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool GdiFlush();
+
+    [DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
+    public static extern int GetObject(nint h, int c, out BITMAP pv);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool GetCursorInfo(ref CURSORINFO pci);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool GetIconInfo(nint hIcon, out ICONINFO piconinfo);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool DrawIconEx(nint hdc, int xLeft, int yTop, nint hIcon, int cxWidth, int cyWidth,
+        uint istepIfAniCur, nint hbrFlickerFreeDraw, uint diFlags);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool OpenClipboard(nint hWndNewOwner);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool CloseClipboard();
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool EmptyClipboard();
+
+    /// <summary>On success the memory belongs to the clipboard; on failure it is still the caller's.</summary>
+    [DllImport("user32.dll")]
+    public static extern nint SetClipboardData(uint uFormat, nint hMem);
+
+    [DllImport("user32.dll", EntryPoint = "RegisterClipboardFormatW", CharSet = CharSet.Unicode)]
+    public static extern uint RegisterClipboardFormat(string lpszFormat);
+
+    [DllImport("kernel32.dll")]
+    public static extern nint GlobalAlloc(uint uFlags, nuint dwBytes);
+
+    [DllImport("kernel32.dll")]
+    public static extern nint GlobalLock(nint hMem);
+
+    [DllImport("kernel32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool GlobalUnlock(nint hMem);
+
+    [DllImport("kernel32.dll")]
+    public static extern nint GlobalFree(nint hMem);
 }

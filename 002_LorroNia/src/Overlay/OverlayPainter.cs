@@ -21,7 +21,7 @@ internal sealed class OverlayPainter : IDisposable
     /// <summary>
     /// How dark everything outside the selection is.
     /// </summary>
-    private const byte DimAlpha = 95;
+    internal const byte DimAlpha = 95;
 
     private readonly OverlaySession _session;
     private readonly nint _accentBrush = CreateSolidBrush(Accent);
