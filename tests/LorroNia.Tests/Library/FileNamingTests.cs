@@ -11,7 +11,7 @@ public sealed class FileNamingTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
-    public void PreviewFillsInThePatternsTokens()
+    public void Preview_fills_in_the_patterns_tokens()
     {
         // What the tray's "File names" toast shows for the default pattern.
         Assert.Equal("LorroNia 2026-03-14 at 09.26.53.png", FileNaming.Preview(_folder, new AppSettings().FileNamePattern, Taken));
@@ -20,7 +20,7 @@ public sealed class FileNamingTests : IDisposable
     }
 
     [Fact]
-    public void FilesAtTheSameTimeGetNamesOfTheirOwn()
+    public void Files_at_the_same_time_get_names_of_their_own()
     {
         File.WriteAllBytes(FileNaming.PathFor(_folder, "Shot {time}", Taken), []);
         Assert.Equal("Shot 09.26.53 (2).png", FileNaming.Preview(_folder, "Shot {time}", Taken));

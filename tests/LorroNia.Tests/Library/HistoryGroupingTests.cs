@@ -14,7 +14,7 @@ public sealed class HistoryGroupingTests
     [InlineData("2026-03-14 23:59", "2026-03-18 10:00", "March 2026")]
     // On the week's first day, the day before is still Yesterday.
     [InlineData("2026-03-14 08:00", "2026-03-15 00:01", "Yesterday")]
-    public void GroupsByLocalDayAndWeek(string local, string now, string group)
+    public void Groups_by_local_day_and_week(string local, string now, string group)
     {
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
@@ -31,7 +31,7 @@ public sealed class HistoryGroupingTests
     [InlineData("example.org", true)]
     [InlineData("browser", true)]
     [InlineData("github", false)]
-    public void SearchLooksAtTitleHostAndKind(string text, bool matches)
+    public void Search_looks_at_title_host_and_kind(string text, bool matches)
     {
         var info = new CaptureInfo { Kind = "BrowserContent", SourceTitle = "Quarterly report", SourceHost = "example.org" };
         Assert.Equal(matches, HistoryGrouping.Matches(info, text));

@@ -33,7 +33,7 @@ public sealed class LibraryStoreTests : IDisposable
     }
 
     [Fact]
-    public void HistoryListsSavedCapturesAndTheirSize()
+    public void History_lists_saved_captures_and_their_size()
     {
         WriteCapture("a", Info, 100);
         WriteCapture("b", Edited, 200);
@@ -50,7 +50,7 @@ public sealed class LibraryStoreTests : IDisposable
     }
 
     [Fact]
-    public void BeforeTheFirstCaptureTheLibraryIsEmpty()
+    public void Before_the_first_capture_the_library_is_empty()
     {
         var store = new LibraryStore(Path.Combine(_folder, "Library"));
         Assert.Empty(store.LoadAll());
@@ -58,7 +58,7 @@ public sealed class LibraryStoreTests : IDisposable
     }
 
     [Fact]
-    public void BrokenInfoFileIsSkippedNotFatal()
+    public void Broken_info_file_is_skipped_not_fatal()
     {
         WriteCapture("good", Info, 1);
         WriteCapture("broken", "{ \"kind\": ", 1);
@@ -67,7 +67,7 @@ public sealed class LibraryStoreTests : IDisposable
     }
 
     [Fact]
-    public void RefreshReadsTheEditsSavedSinceTheItemWasLoaded()
+    public void Refresh_reads_the_edits_saved_since_the_item_was_loaded()
     {
         WriteCapture("a", Info, 1);
         var store = new LibraryStore(_folder);

@@ -30,7 +30,7 @@ public sealed class LicenseManagerTests : IDisposable
     }
 
     [Fact]
-    public void FirstLoadStartsTheTrialTodayAndALaterLoadKeepsThatStart()
+    public void First_load_starts_the_trial_today_and_a_later_load_keeps_that_start()
     {
         var first = Loaded();
         Assert.Equal((LicenseMode.Trial, 14), (first.State.Mode, first.State.DaysLeft));
@@ -44,7 +44,7 @@ public sealed class LicenseManagerTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void ATrialStartedFourteenDaysAgoIsLocked(bool keyFromElsewhere)
+    public void A_trial_started_fourteen_days_ago_is_locked(bool keyFromElsewhere)
     {
         var email = keyFromElsewhere ? "ann@example.com" : null;
         Directory.CreateDirectory(_folder);
@@ -66,7 +66,7 @@ public sealed class LicenseManagerTests : IDisposable
     [Theory]
     [InlineData("Email: ann@example.com\nKEY\n", LicenseStatus.Invalid)]
     [InlineData("CSNP-12345", LicenseStatus.Malformed)]
-    public void ActivatingWithABadKeyIsRefusedAndChangesNothing(string entry, LicenseStatus expected)
+    public void Activating_with_a_bad_key_is_refused_and_changes_nothing(string entry, LicenseStatus expected)
     {
         var license = Loaded();
         var before = (File.ReadAllText(LicenseFile), license.State);

@@ -13,7 +13,7 @@ public sealed class SettingsStoreTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
-    public void FirstRunHookSavesStartWithWindowsOverTheDefaults()
+    public void First_run_hook_saves_start_with_windows_over_the_defaults()
     {
         // Program's first-run hook: load before any file exists, turn one setting on, save.
         var store = new SettingsStore(FilePath);
@@ -29,7 +29,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void SaveThenLoadKeepsEveryKindOfValue()
+    public void Save_then_load_keeps_every_kind_of_value()
     {
         var store = new SettingsStore(FilePath);
         var settings = new AppSettings
@@ -51,7 +51,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void BrokenFileIsReportedAndLeftAlone()
+    public void Broken_file_is_reported_and_left_alone()
     {
         var store = new SettingsStore(FilePath);
         store.Save(new AppSettings { Hotkey = "F9" });
@@ -67,7 +67,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void HandEditedOutOfRangeValuesAreRepaired()
+    public void Hand_edited_out_of_range_values_are_repaired()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         File.WriteAllText(FilePath, """
@@ -87,7 +87,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void SavedStyleWinsOverTheToolsDefault()
+    public void Saved_style_wins_over_the_tools_default()
     {
         var settings = new AppSettings();
         var highlighter = settings.StyleFor(EditorTool.Highlight);
