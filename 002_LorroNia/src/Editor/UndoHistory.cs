@@ -20,6 +20,8 @@ public sealed class UndoHistory<T>
     /// <summary>
     /// Makes the state current and drops the redo stack. A null key never merges and ends any run;
     /// the first push with a key starts a new entry, and the next ones with it replace that entry.
+    /// A run that comes back to the state before it leaves no entry: text placed and then left
+    /// empty must not leave an undo step that changes nothing.
     /// </summary>
     public void Push(T state, string? mergeKey)
     {
@@ -27,6 +29,11 @@ public sealed class UndoHistory<T>
         _runKey = mergeKey;
         Current = state;
         _redo.Clear();
+        if (mergeKey is not null && EqualityComparer<T>.Default.Equals(_undo.Peek(), state))
+        {
+            _undo.Pop();
+            _runKey = null;
+        }
     }
 
     /// <summary>Ends the merge run, so the next push is an entry of its own.</summary>

@@ -68,6 +68,9 @@ public class EditorControllerTests
         c.UpdateText(asked[^1], "  ");
         c.FinishText(asked[^1]);
         Assert.Single(c.State.Shapes);
+        // The text that came to nothing left no undo step: the first undo takes "Hi" away.
+        c.Undo();
+        Assert.Empty(c.State.Shapes);
     }
 
     [Fact]
