@@ -138,7 +138,7 @@ public static class AnnotationRenderer
         return pen;
     }
 
-    private static Brush BrushOf(string color, double opacity = 1)
+    internal static Brush BrushOf(string color, double opacity = 1)
     {
         var brush = new SolidColorBrush(ColorOf(color)) { Opacity = Math.Clamp(opacity, 0, 1) };
         brush.Freeze();
@@ -149,7 +149,7 @@ public static class AnnotationRenderer
     /// A hex colour such as "#FF3B30"; one a hand-edited file spoiled draws in the default red
     /// rather than failing the whole picture.
     /// </summary>
-    internal static Color ColorOf(string color)
+    private static Color ColorOf(string color)
     {
         try
         {

@@ -284,7 +284,7 @@ public sealed class EditorWindow : Window
         ShowIf(_cropRow, _controller.Tool == EditorTool.Crop);
 
         _showing = true;
-        _currentColor.Background = new SolidColorBrush(AnnotationRenderer.ColorOf(style.Color));
+        _currentColor.Background = AnnotationRenderer.BrushOf(style.Color);
         _thickness.Value = style.Thickness;
         _head.Value = style.HeadSize;
         _opacityLabel.Text = tool == EditorTool.Spotlight ? "Dimming" : "Opacity";
@@ -325,7 +325,7 @@ public sealed class EditorWindow : Window
             if (_controller.Selected is not null) _controller.UpdateSelected(reshape, key);
         }
         finally { _applying = false; }
-        _currentColor.Background = new SolidColorBrush(AnnotationRenderer.ColorOf(_styleFor(tool).Color));
+        _currentColor.Background = AnnotationRenderer.BrushOf(_styleFor(tool).Color);
     }
 
     /// <summary>
@@ -418,8 +418,8 @@ public sealed class EditorWindow : Window
         box.Margin = new Thickness(text.Position.X - _shown.X - 3, text.Position.Y - _shown.Y - 1, 0, 0);
         box.FontSize = Math.Max(1, text.FontSize);
         box.FontWeight = text.Bold ? FontWeights.Bold : FontWeights.Normal;
-        box.Foreground = new SolidColorBrush(AnnotationRenderer.ColorOf(text.Color));
-        box.Background = text.Background is { } background ? new SolidColorBrush(AnnotationRenderer.ColorOf(background)) : Brushes.Transparent;
+        box.Foreground = AnnotationRenderer.BrushOf(text.Color);
+        box.Background = text.Background is { } background ? AnnotationRenderer.BrushOf(background) : Brushes.Transparent;
     }
 
     // -- Commands -----------------------------------------------------
@@ -665,7 +665,7 @@ public sealed class EditorWindow : Window
 
     private static Button Swatch(string color, Action click)
     {
-        var button = new Button { Width = 20, Height = 20, Margin = new Thickness(0, 0, 2, 0), Background = new SolidColorBrush(AnnotationRenderer.ColorOf(color)), ToolTip = color };
+        var button = new Button { Width = 20, Height = 20, Margin = new Thickness(0, 0, 2, 0), Background = AnnotationRenderer.BrushOf(color), ToolTip = color };
         button.Click += (_, _) => click();
         return button;
     }
