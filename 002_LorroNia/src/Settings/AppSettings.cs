@@ -12,7 +12,9 @@ public sealed class AppSettings
     /// <summary>The longest delay the overlay offers; a hand-edited file can't ask for more.</summary>
     public const int MaxDelaySeconds = 10;
 
-    public string Hotkey { get; set; } = "PrintScreen";
+    private const string DefaultHotkey = "PrintScreen";
+
+    public string Hotkey { get; set; } = DefaultHotkey;
     public int DefaultDelaySeconds { get; set; }
     public bool StartWithWindows { get; set; }
 
@@ -48,7 +50,7 @@ public sealed class AppSettings
     /// </summary>
     public void Normalize()
     {
-        if (string.IsNullOrWhiteSpace(Hotkey)) Hotkey = "PrintScreen";
+        if (string.IsNullOrWhiteSpace(Hotkey)) Hotkey = DefaultHotkey;
         DefaultDelaySeconds = Math.Clamp(DefaultDelaySeconds, 0, MaxDelaySeconds);
         if (string.IsNullOrWhiteSpace(SaveFolder)) SaveFolder = DefaultSaveFolder;
         if (string.IsNullOrWhiteSpace(FileNamePattern)) FileNamePattern = FileNaming.DefaultPattern;
