@@ -6,6 +6,7 @@ using System.Windows.Media.Imaging;
 using LorroNia.Capture;
 using LorroNia.Infrastructure;
 using LorroNia.Library;
+using Microsoft.Win32;
 
 namespace LorroNia.Editor;
 
@@ -169,6 +170,7 @@ public sealed class EditorWindow : Window
         tools.Children.Add(Command("Resize…", Resize));
         tools.Children.Add(Command("Copy", Copy));
         tools.Children.Add(Command("Save", Save));
+        tools.Children.Add(Command("Save as…", SaveAs));
 
         _view = new View(this);
         _surface.Children.Add(_view);
@@ -478,11 +480,13 @@ public sealed class EditorWindow : Window
         if (dialog.ShowDialog() == true) _controller.SetScale(dialog.Scale);
     }
 
+    private BitmapSource Flattened() => Flattener.Render(_bitmap, _controller.CommittedState);
+
     private void Copy()
     {
         try
         {
-            var image = CapturedImage.FromBitmap(Flattener.Render(_bitmap, _controller.CommittedState));
+            var image = CapturedImage.FromBitmap(Flattened());
             // A false result means another app holds the clipboard; trying again usually works.
             _status.Text = ClipboardImage.Set(image)
                 ? $"Copied {image.Width} × {image.Height} to the clipboard"
@@ -512,6 +516,31 @@ public sealed class EditorWindow : Window
         {
             Log.Error("Editor: saving to " + folder + " failed", ex);
             MessageBox.Show(this, "LorroNia couldn't save to " + folder + ".\n\n" + ex.Message, "LorroNia", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    private void SaveAs()
+    {
+        var folder = _saveFolder();
+        var dialog = new SaveFileDialog
+        {
+            Title = "Save the picture as",
+            Filter = "PNG image|*.png",
+            DefaultExt = ".png",
+            InitialDirectory = folder,
+            FileName = FileNaming.Preview(folder, _library.NamePattern(), _item.Info.CreatedAt),
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            File.WriteAllBytes(dialog.FileName, CapturedImage.FromBitmap(Flattened()).ToPng());
+            Log.Info("Editor: saved " + dialog.FileName);
+            _status.Text = "Saved " + dialog.FileName;
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Editor: saving " + dialog.FileName + " failed", ex);
+            MessageBox.Show(this, "LorroNia couldn't save " + dialog.FileName + ".\n\n" + ex.Message, "LorroNia", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
