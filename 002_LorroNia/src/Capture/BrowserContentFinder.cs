@@ -14,10 +14,10 @@ namespace LorroNia.Capture;
 internal sealed class BrowserContentFinder
 {
     /// <summary>
-    /// Written by the background task and read on the UI thread. A window is in it from Start on,
-    /// with no page until one is found.
+    /// Written by the background task and read on the UI thread. A browser window is in it once
+    /// its page is found.
     /// </summary>
-    private readonly ConcurrentDictionary<nint, (BrowserPage? Page, bool Settled)> _pages = new();
+    private readonly ConcurrentDictionary<nint, BrowserPage> _pages = new();
 
     /// <summary>Raised on a pool thread with the window whose page changed.</summary>
     public event Action<nint>? Updated;
@@ -29,25 +29,19 @@ internal sealed class BrowserContentFinder
     public void Start(IReadOnlyList<WindowInfo> windows)
     {
         List<WindowInfo> browsers = [.. windows.Where(w => w.IsBrowser)];
-        foreach (WindowInfo browser in browsers)
-            _pages[browser.Handle] = (null, false);
         if (browsers.Count > 0)
             Task.Run(() => Find(browsers));
     }
 
     /// <summary>
     /// The page of a browser window once its content is found; null before, and for any other
-    /// window. <paramref name="settled"/> is false while the search may still change the answer.
+    /// window. <paramref name="content"/> is the page's content, empty while there is none.
     /// </summary>
-    public BrowserPage? TryGet(nint hwnd, out bool settled)
+    public BrowserPage? TryGet(nint hwnd, out PixelRect content)
     {
-        if (_pages.TryGetValue(hwnd, out var entry))
-        {
-            settled = entry.Settled;
-            return entry.Page;
-        }
-        settled = true;
-        return null;
+        BrowserPage? page = _pages.GetValueOrDefault(hwnd);
+        content = page?.Content ?? default;
+        return page;
     }
 
     private void Find(List<WindowInfo> browsers)
@@ -60,14 +54,14 @@ internal sealed class BrowserContentFinder
             foreach (WindowInfo browser in browsers)
             {
                 if (WindowFinder.FindChromiumContent(browser.Handle) is { } content)
-                    Publish(browser.Handle, new BrowserPage(content, TargetPicker.StripBrowserSuffix(browser.Title), null), false);
+                    Publish(browser.Handle, new BrowserPage(content, TargetPicker.StripBrowserSuffix(browser.Title), null));
             }
             foreach (WindowInfo browser in browsers)
             {
-                BrowserPage? page = _pages[browser.Handle].Page;
-                Publish(browser.Handle, page is null ? null : page with { Host = ReadHost(browser.Handle) }, true);
+                if (_pages.TryGetValue(browser.Handle, out BrowserPage? page))
+                    Publish(browser.Handle, page with { Host = ReadHost(browser.Handle) });
             }
-            Log.Info($"Browser pages: {_pages.Values.Count(e => e.Page is not null)} of {browsers.Count} found in {watch.ElapsedMilliseconds}ms");
+            Log.Info($"Browser pages: {_pages.Count} of {browsers.Count} found in {watch.ElapsedMilliseconds}ms");
         }
         catch (Exception ex)
         {
@@ -75,9 +69,9 @@ internal sealed class BrowserContentFinder
         }
     }
 
-    private void Publish(nint hwnd, BrowserPage? page, bool settled)
+    private void Publish(nint hwnd, BrowserPage page)
     {
-        _pages[hwnd] = (page, settled);
+        _pages[hwnd] = page;
         Updated?.Invoke(hwnd);
     }
 
