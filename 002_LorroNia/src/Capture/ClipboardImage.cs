@@ -40,18 +40,23 @@ internal static class ClipboardImage
         try
         {
             NativeMethods.EmptyClipboard();
+            // True once the clipboard takes one format: a refused PNG still leaves the DIB to
+            // paste, but with none taken the clipboard is empty and "Copied" would be untrue.
+            bool taken = false;
             foreach (var (format, data) in formats)
             {
                 nint memory = NativeMethods.GlobalAlloc(NativeMethods.GMEM_MOVEABLE, (nuint)data.Length);
                 if (memory == 0)
-                    return false;
+                    return taken;
                 Marshal.Copy(data, 0, NativeMethods.GlobalLock(memory), data.Length);
                 NativeMethods.GlobalUnlock(memory);
                 // Taken, the memory is the clipboard's to free; refused, it is still ours.
-                if (NativeMethods.SetClipboardData(format, memory) == 0)
+                if (NativeMethods.SetClipboardData(format, memory) != 0)
+                    taken = true;
+                else
                     NativeMethods.GlobalFree(memory);
             }
-            return true;
+            return taken;
         }
         finally
         {
