@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
 using LorroNia.Capture;
 
@@ -48,22 +47,12 @@ internal static class Countdown
             ShowActivated = false,
             Topmost = true,
         };
-        window.SourceInitialized += (_, _) =>
-        {
-            nint hwnd = new WindowInteropHelper(window).Handle;
-            nint style = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE);
-            // Transparent to the mouse: clicks fall through to whatever is beneath.
-            NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, style | NativeMethods.WS_EX_TRANSPARENT
-                | NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_TOOLWINDOW);
-            Centre(window, monitor);
-        };
-        // The size in pixels is known after layout, and changes when the move to the monitor
-        // changes the scale.
-        window.SizeChanged += (_, _) => Centre(window, monitor);
+        // Transparent to the mouse: clicks fall through to whatever is beneath. Centred on the
+        // monitor: a 96-pixel badge on a 1080-pixel monitor has its top 492 pixels down.
+        ToolbarWindow.FloatOver(window, monitor, NativeMethods.WS_EX_TRANSPARENT, height => (monitor.Bounds.Height - height) / 2);
 
         try
         {
-            number.Text = seconds.ToString();
             window.Show();
             for (int left = seconds; left > 0; left--)
             {
@@ -78,16 +67,5 @@ internal static class Countdown
             // composed without it.
             NativeMethods.DwmFlush();
         }
-    }
-
-    /// <summary>Centres the window on the monitor in raw pixels, the monitor's own units.</summary>
-    private static void Centre(Window window, MonitorInfo monitor)
-    {
-        nint hwnd = new WindowInteropHelper(window).Handle;
-        if (hwnd == 0 || !NativeMethods.GetWindowRect(hwnd, out NativeMethods.RECT r))
-            return;
-        PixelRect b = monitor.Bounds;
-        Gdi.SetWindowPos(hwnd, 0, b.X + (b.Width - (r.Right - r.Left)) / 2, b.Y + (b.Height - (r.Bottom - r.Top)) / 2, 0, 0,
-            Gdi.SWP_NOSIZE | Gdi.SWP_NOZORDER | Gdi.SWP_NOACTIVATE);
     }
 }
