@@ -41,12 +41,15 @@ public sealed class LicenseManager
     /// <summary>
     /// Reads the saved licence. The first start finds no file and records today as the trial's
     /// start; a file that can't be parsed counts as none, which gains nothing over deleting it.
+    /// A start later than today (edited, or written while the clock was ahead) is saved as today,
+    /// so the trial runs 14 days from now rather than until that date.
     /// </summary>
     public void Load()
     {
         if (Read() is { } saved)
         {
-            _saved = saved;
+            if (saved.TrialStarted > Today) Save(saved with { TrialStarted = Today });
+            else _saved = saved;
             return;
         }
         // A write failure is left to throw: if the start could not be kept, every launch would

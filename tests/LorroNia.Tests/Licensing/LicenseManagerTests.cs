@@ -40,18 +40,28 @@ public sealed class LicenseManagerTests : IDisposable
         Assert.Equal(9, Loaded().State.DaysLeft);
     }
 
-    // A key that someone else signed and saved in the file by hand counts for nothing.
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void A_trial_started_fourteen_days_ago_is_locked(bool keyFromElsewhere)
+    [Fact]
+    public void A_trial_start_later_than_today_is_moved_back_to_today()
     {
-        var email = keyFromElsewhere ? "ann@example.com" : null;
+        Directory.CreateDirectory(_folder);
+        File.WriteAllText(LicenseFile, JsonSerializer.Serialize(new { Email = (string?)null, Key = (string?)null, TrialStarted = Today.AddDays(30) }));
+
+        var state = Loaded().State;
+
+        Assert.Equal((LicenseMode.Trial, 14), (state.Mode, state.DaysLeft));
+        Assert.Contains($"\"{Today:yyyy-MM-dd}\"", File.ReadAllText(LicenseFile));
+    }
+
+    // A key that someone else signed and saved in the file by hand counts for nothing.
+    [Fact]
+    public void A_trial_started_fourteen_days_ago_stays_locked_with_a_key_signed_elsewhere()
+    {
+        const string email = "ann@example.com";
         Directory.CreateDirectory(_folder);
         File.WriteAllText(LicenseFile, JsonSerializer.Serialize(new
         {
             Email = email,
-            Key = email is null ? null : KeyFromElsewhere(email),
+            Key = KeyFromElsewhere(email),
             TrialStarted = Today.AddDays(-14),
         }));
 
