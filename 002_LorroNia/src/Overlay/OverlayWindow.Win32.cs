@@ -50,6 +50,9 @@ internal sealed class OverlayWindow
 
     public MonitorInfo Monitor { get; }
 
+    /// <summary>The open overlay window over <paramref name="monitor"/>, or 0 when there is none.</summary>
+    public static nint HandleOver(MonitorInfo monitor) => ByHandle.FirstOrDefault(w => w.Value.Monitor == monitor).Key;
+
     /// <summary>The monitor's scale, which the painter's fonts are made for.</summary>
     public double Scale => Monitor.Scale;
 

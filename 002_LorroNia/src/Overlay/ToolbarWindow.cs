@@ -26,8 +26,10 @@ internal sealed class ToolbarWindow : Window
         SizeToContent = SizeToContent.WidthAndHeight;
         ShowInTaskbar = false;
         ShowActivated = false;
-        // Shown after the overlay windows, so it is the topmost of them.
         Topmost = true;
+        // Owned by its monitor's overlay, so it stays above it even when a press activates that
+        // overlay; being shown after the overlays is not enough.
+        new WindowInteropHelper(this).Owner = OverlayWindow.HandleOver(monitor);
         // A click on a button would focus it, and focusing a window activates it.
         foreach (Type button in new[] { typeof(Button), typeof(ToggleButton) })
             Resources[button] = new Style(button) { Setters = { new Setter(FocusableProperty, false) } };
