@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using LorroNia.Capture;
 using LorroNia.Infrastructure;
 using LorroNia.Library;
@@ -13,8 +14,8 @@ namespace LorroNia.Editor;
 /// <summary>
 /// The editor for one capture: the picture with its redactions and annotations on a canvas, a tool
 /// picker, the style of the tool in hand or of the selected shape, and the commands of
-/// <see cref="EditorController"/>. Every commit is saved into the library at once, so the window
-/// closes without asking to save.
+/// <see cref="EditorController"/>. Commits are saved into the library shortly after they are made,
+/// and at once when the window closes, so it closes without asking to save.
 /// </summary>
 public sealed class EditorWindow : Window
 {
@@ -38,6 +39,12 @@ public sealed class EditorWindow : Window
     private readonly Func<string> _saveFolder;
     private readonly EditorController _controller;
     private LibraryItem _item;
+
+    /// <summary>
+    /// Saves the edits 600 ms after the last commit: typing commits once a key and a slider once a
+    /// tick, and each save renders the whole picture and its thumbnail.
+    /// </summary>
+    private readonly DispatcherTimer _saveTimer = new() { Interval = TimeSpan.FromMilliseconds(600) };
 
     private readonly View _view;
     private readonly Grid _surface = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
@@ -195,9 +202,14 @@ public sealed class EditorWindow : Window
         _controller.Changed += OnChanged;
         _controller.Committed += OnCommitted;
         _controller.TextEditRequested += EditText;
+        _saveTimer.Tick += (_, _) => SavePendingEdits();
         // Text still open when the window closes is finished like any other, so an empty one is
-        // not left in the library.
-        Closing += (_, _) => FinishText();
+        // not left in the library; then the edits still waiting are saved.
+        Closing += (_, _) =>
+        {
+            FinishText();
+            SavePendingEdits();
+        };
 
         UpdateCommands();
         ShowStyle();
@@ -236,12 +248,20 @@ public sealed class EditorWindow : Window
         if (!_applying) ShowStyle();
     }
 
-    /// <summary>
-    /// Saves each commit into the capture's info file, which renews its History thumbnail too. A
-    /// failure is reported and the edit kept: the next commit saves everything again.
-    /// </summary>
     private void OnCommitted()
     {
+        _saveTimer.Stop();
+        _saveTimer.Start();
+    }
+
+    /// <summary>
+    /// Saves the edits waiting into the capture's info file, which renews its History thumbnail
+    /// too. A failure is reported and the edit kept: the next commit saves everything again.
+    /// </summary>
+    private void SavePendingEdits()
+    {
+        if (!_saveTimer.IsEnabled) return;
+        _saveTimer.Stop();
         try
         {
             _item = _library.SaveEdits(_item, _controller.CommittedState);
@@ -501,10 +521,11 @@ public sealed class EditorWindow : Window
 
     /// <summary>
     /// Saves into the save folder, named like every other saved capture. The library renders the
-    /// edits it holds, which are this window's, since each commit was saved into it.
+    /// edits it holds, which are this window's once the edits still waiting are saved into it.
     /// </summary>
     private void Save()
     {
+        SavePendingEdits();
         var folder = _saveFolder();
         try
         {
