@@ -50,8 +50,25 @@ public sealed record ArrowShape : Shape
     public double Thickness { get; init; }
     public double HeadSize { get; init; }
 
-    /// <summary>The line's box, widened by half the head so that the whole arrowhead is inside.</summary>
-    [JsonIgnore] public override Box Bounds => Box.FromPoints(Start, End).Inflate(Math.Max(Thickness, HeadSize) / 2);
+    /// <summary>
+    /// The shaft's box widened by half its thickness, joined with the head's: the head runs back
+    /// from End by the drawn head (HeadSize, or the length when shorter) and is as wide as it is
+    /// long. Only the head end needs half the head, so a tail 3 pixels inside an edge stays inside.
+    /// </summary>
+    [JsonIgnore] public override Box Bounds
+    {
+        get
+        {
+            var shaft = Box.FromPoints(Start, End).Inflate(Thickness / 2);
+            var length = Start.DistanceTo(End);
+            if (length < 1e-6) return shaft;
+            var head = Math.Min(HeadSize, length);
+            var baseCentre = new Pt(End.X - (End.X - Start.X) / length * head, End.Y - (End.Y - Start.Y) / length * head);
+            var tip = Box.FromPoints(baseCentre, End).Inflate(head / 2);
+            return Box.FromPoints(new(Math.Min(shaft.X, tip.X), Math.Min(shaft.Y, tip.Y)),
+                                  new(Math.Max(shaft.Right, tip.Right), Math.Max(shaft.Bottom, tip.Bottom)));
+        }
+    }
     public override Shape Move(double dx, double dy) => this with { Start = Start.Offset(dx, dy), End = End.Offset(dx, dy) };
 }
 

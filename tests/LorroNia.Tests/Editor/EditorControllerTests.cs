@@ -48,6 +48,16 @@ public class EditorControllerTests
     }
 
     [Fact]
+    public void An_arrow_whose_tail_is_near_the_edge_leaves_the_canvas_the_pictures_size()
+    {
+        var c = Make();
+        c.Tool = EditorTool.Arrow;
+        // Only the head needs half the head size of room; the tail needs half the thickness.
+        Drag(c, new(3, 50), new(100, 50));
+        Assert.Equal(new PixelRect(0, 0, 200, 100), c.State.CanvasBounds(200, 100));
+    }
+
+    [Fact]
     public void Text_is_placed_typed_and_finished_and_empty_text_is_removed()
     {
         var c = Make();
@@ -87,11 +97,12 @@ public class EditorControllerTests
     [Fact]
     public void A_redaction_is_drawn_with_the_tools_mode_and_block()
     {
-        var c = Make();
+        // Not the defaults (Pixelate, 10), so a shape that ignored the style would fail.
+        var c = new EditorController(new EditorState([]), _ => new ToolStyle { RedactMode = RedactMode.Solid, BlockSize = 6 }, 200, 100);
         c.Tool = EditorTool.Redact;
         Drag(c, new(10, 10), new(50, 30));
         var redact = Assert.IsType<RedactShape>(Assert.Single(c.State.Shapes));
-        Assert.Equal((new Box(10, 10, 40, 20), RedactMode.Pixelate, 10), (redact.Box, redact.Mode, redact.BlockSize));
+        Assert.Equal((new Box(10, 10, 40, 20), RedactMode.Solid, 6), (redact.Box, redact.Mode, redact.BlockSize));
     }
 
     [Fact]
