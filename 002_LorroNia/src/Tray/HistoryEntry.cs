@@ -19,9 +19,9 @@ public sealed class HistoryEntry : INotifyPropertyChanged
         Group = HistoryGrouping.GroupFor(local, now);
         // A blank or whitespace-only title falls back to the kind name. The null-forgiving
         // operator is sound only because of that check.
-        Caption = string.IsNullOrWhiteSpace(info.SourceTitle) ? KindName(info.Kind) : info.SourceTitle!;
+        Caption = string.IsNullOrWhiteSpace(info.SourceTitle) ? HistoryGrouping.KindName(info.Kind) : info.SourceTitle!;
         Details = $"{TimeText(local, Group)} · {info.Width} × {info.Height}";
-        Tooltip = $"{local:dddd d MMMM yyyy, h:mm:ss tt}\n{info.Width} × {info.Height} px · {KindName(info.Kind)}"
+        Tooltip = $"{local:dddd d MMMM yyyy, h:mm:ss tt}\n{info.Width} × {info.Height} px · {HistoryGrouping.KindName(info.Kind)}"
             + (info.SourceHost is null ? "" : "\n" + info.SourceHost)
             + (string.IsNullOrWhiteSpace(info.SourceTitle) ? "" : "\n" + info.SourceTitle);
     }
@@ -44,13 +44,6 @@ public sealed class HistoryEntry : INotifyPropertyChanged
     }
 
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
-
-    private static string KindName(string kind) => kind switch
-    {
-        "BrowserContent" => "Browser page",
-        "Monitor" => "Full screen",
-        _ => kind
-    };
 
     /// <summary>
     /// The group decides how much of the timestamp is shown. Today and Yesterday already carry the

@@ -26,15 +26,23 @@ public static class HistoryGrouping
     }
 
     /// <summary>
-    /// Whether a capture's title, host or kind holds the search text, ignoring case. Blank text
-    /// keeps every capture.
+    /// Whether a capture's title, host or kind, stored or as History shows it, holds the search
+    /// text, ignoring case. Blank text keeps every capture.
     /// </summary>
     public static bool Matches(CaptureInfo info, string text)
     {
         var query = text.Trim();
         if (query.Length == 0) return true;
-        return Contains(info.SourceTitle) || Contains(info.SourceHost) || Contains(info.Kind);
+        return Contains(info.SourceTitle) || Contains(info.SourceHost) || Contains(info.Kind) || Contains(KindName(info.Kind));
 
         bool Contains(string? field) => field?.Contains(query, StringComparison.CurrentCultureIgnoreCase) == true;
     }
+
+    /// <summary>The kind as History shows it: "Monitor" is "Full screen".</summary>
+    public static string KindName(string kind) => kind switch
+    {
+        "BrowserContent" => "Browser page",
+        "Monitor" => "Full screen",
+        _ => kind
+    };
 }

@@ -36,4 +36,10 @@ public sealed class HistoryGroupingTests
         var info = new CaptureInfo { Kind = "BrowserContent", SourceTitle = "Quarterly report", SourceHost = "example.org" };
         Assert.Equal(matches, HistoryGrouping.Matches(info, text));
     }
+
+    [Fact]
+    public void Search_finds_a_capture_by_the_kind_History_shows()
+    {
+        Assert.True(HistoryGrouping.Matches(new CaptureInfo { Kind = "Monitor" }, "full screen"));
+    }
 }
