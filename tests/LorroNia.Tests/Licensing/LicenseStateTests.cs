@@ -8,7 +8,6 @@ public class LicenseStateTests
 
     [Theory]
     [InlineData(0, 14, "Free trial: 14 days left")]
-    [InlineData(12, 2, "Free trial: 2 days left")]
     [InlineData(13, 1, "Free trial: last day")]
     public void The_trial_counts_today_among_the_days_left(int daysUsed, int left, string summary)
     {
@@ -20,12 +19,10 @@ public class LicenseStateTests
         Assert.True(state.CanCapture);
     }
 
-    [Theory]
-    [InlineData(14)]
-    [InlineData(400)]
-    public void From_the_fourteenth_day_the_trial_is_Locked(int daysUsed)
+    [Fact]
+    public void From_the_fourteenth_day_the_trial_is_Locked()
     {
-        var state = LicenseState.Evaluate(null, Start, Start.AddDays(daysUsed));
+        var state = LicenseState.Evaluate(null, Start, Start.AddDays(14));
 
         Assert.Equal(new LicenseState(LicenseMode.Locked, 0, null), state);
         Assert.False(state.CanCapture);

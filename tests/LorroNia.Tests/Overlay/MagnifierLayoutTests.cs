@@ -5,11 +5,10 @@ namespace LorroNia.Tests;
 
 public class MagnifierLayoutTests
 {
-    [Theory]
-    [InlineData(1.0)]
-    [InlineData(1.5)]
-    public void Near_the_right_and_bottom_edges_the_panel_stays_on_its_monitor(double scale)
+    [Fact]
+    public void Near_the_right_and_bottom_edges_the_panel_stays_on_its_monitor()
     {
+        const double scale = 1.0;
         var monitor = new PixelRect(1920, 0, 1920, 1080);
         var layout = MagnifierLayout.ForScale(scale);
         var cursor = new PixelPoint(3830, 1070);

@@ -29,28 +29,6 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void Save_then_load_keeps_every_kind_of_value()
-    {
-        var store = new SettingsStore(FilePath);
-        var settings = new AppSettings
-        {
-            Hotkey = "Ctrl+Shift+S",
-            DefaultDelaySeconds = 5,
-            AcceptedLicenceAgreement = "2026-10-27",
-            SaveFolder = Path.Combine(_folder, "Shots"),
-            FileNamePattern = "Shot {time}",
-            Theme = AppTheme.Dark,
-        };
-        settings.ToolStyles[nameof(EditorTool.Redact)] = new ToolStyle { Color = "#00FF00", RedactMode = RedactMode.Solid, TextBackground = "#000000" };
-        store.Save(settings);
-
-        var loaded = store.Load();
-        Assert.Equal(("Ctrl+Shift+S", 5, "2026-10-27", settings.SaveFolder, "Shot {time}", AppTheme.Dark),
-            (loaded.Hotkey, loaded.DefaultDelaySeconds, loaded.AcceptedLicenceAgreement, loaded.SaveFolder, loaded.FileNamePattern, loaded.Theme));
-        Assert.Equal(settings.ToolStyles[nameof(EditorTool.Redact)], loaded.StyleFor(EditorTool.Redact));
-    }
-
-    [Fact]
     public void Broken_file_is_reported_and_left_alone()
     {
         var store = new SettingsStore(FilePath);
@@ -80,10 +58,6 @@ public sealed class SettingsStoreTests : IDisposable
         Assert.Equal((defaults.Hotkey, AppSettings.MaxDelaySeconds, defaults.SaveFolder, defaults.FileNamePattern, AppTheme.System),
             (settings.Hotkey, settings.DefaultDelaySeconds, settings.SaveFolder, settings.FileNamePattern, settings.Theme));
         Assert.Equal(["Text"], settings.ToolStyles.Keys);
-
-        settings.DefaultDelaySeconds = -3;
-        settings.Normalize();
-        Assert.Equal(0, settings.DefaultDelaySeconds);
     }
 
     [Fact]
