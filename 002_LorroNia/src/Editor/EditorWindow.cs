@@ -215,17 +215,6 @@ public sealed class EditorWindow : Window
         ShowStyle();
     }
 
-    public void BringToFront()
-    {
-        Show();
-        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
-        Activate();
-        // A window opened from the tray does not reliably win the foreground otherwise.
-        Topmost = true;
-        Topmost = false;
-        Focus();
-    }
-
     private int ImageWidth => _bitmap.PixelWidth;
     private int ImageHeight => _bitmap.PixelHeight;
 

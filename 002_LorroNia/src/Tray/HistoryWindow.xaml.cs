@@ -64,17 +64,6 @@ public partial class HistoryWindow : Window
     /// default or from whatever they changed it to.
     public void SetHotkeyHint(string hotkey) => HintText.Text = "Press " + hotkey + " to take a screenshot.";
 
-    public void BringToFront()
-    {
-        Show();
-        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
-        Activate();
-        // A tray window does not reliably win the foreground otherwise.
-        Topmost = true;
-        Topmost = false;
-        Focus();
-    }
-
     // -- Library ------------------------------------------------------
 
     private void Reload()
