@@ -233,7 +233,13 @@ public sealed class EditorController
                     Commit(GrowCropToFit(_live, shape.Id));
                     SelectedId = shape.Id;
                 }
-                else SelectedId = ShapeAt(p, tolerance)?.Id;  // a click never makes an invisible shape
+                else
+                {
+                    // A click never makes an invisible shape, and its zero-size preview is dropped
+                    // first so the hit test finds the shape beneath rather than the preview.
+                    _live = null;
+                    SelectedId = ShapeAt(p, tolerance)?.Id;
+                }
                 break;
 
             case Gesture.Moving when Tool == EditorTool.Text && !dragged && _original is TextShape text:

@@ -23,14 +23,16 @@ public class EditorControllerTests
     [InlineData(EditorTool.Spotlight, RectStyle.Spotlight)]
     public void A_box_tool_draws_by_a_drag_and_a_click_makes_nothing(EditorTool tool, RectStyle style)
     {
-        var c = Make();
+        var c = Make(new EditorState([new RectShape { Id = 1, Box = new(100, 50, 20, 20) }]));
         c.Tool = tool;
-        // The default thickness of 4 must not make a click's zero box big enough.
+        // The default thickness of 4 must not make a click's zero box big enough; a click on a
+        // shape selects it.
         Click(c, new(10, 10));
-        Assert.Empty(c.State.Shapes);
+        Click(c, new(110, 60));
+        Assert.Equal((1, 1), (c.State.Shapes.Count, c.SelectedId));
 
         Drag(c, new(40, 30), new(10, 10));
-        var rect = Assert.IsType<RectShape>(Assert.Single(c.State.Shapes));
+        var rect = Assert.IsType<RectShape>(c.State.Shapes[1]);
         Assert.Equal((style, new Box(10, 10, 30, 20)), (rect.Style, rect.Box));
         Assert.Equal(rect.Id, c.SelectedId);
     }
