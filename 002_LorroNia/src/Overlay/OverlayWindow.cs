@@ -195,6 +195,8 @@ internal sealed class OverlaySession
         // Set before the windows close so background browser updates stop touching the session;
         // Finished is never raised on this path.
         _finished = true;
+        // The toolbar goes first, as in Finish, so it never outlives the windows it belongs to.
+        _toolbar?.Close();
         foreach (OverlayWindow window in _windows)
             window.Close();
         _windows.Clear();
