@@ -190,11 +190,12 @@ public partial class HistoryWindow : Window
     {
         switch (e.Key)
         {
-            case Key.Delete:
+            // Like the buttons, the keys do nothing while an export runs.
+            case Key.Delete when !_busy:
                 Delete_Click(sender, e);
                 e.Handled = true;
                 break;
-            case Key.C when Keyboard.Modifiers == ModifierKeys.Control:
+            case Key.C when Keyboard.Modifiers == ModifierKeys.Control && !_busy:
                 Copy_Click(sender, e);
                 e.Handled = true;
                 break;
@@ -269,7 +270,11 @@ public partial class HistoryWindow : Window
                 ? $"Copied {image.Width} × {image.Height} to the clipboard"
                 : "Another app is holding the clipboard. Try again.");
         }
-        catch (Exception ex) { Log.Error("History: copy failed for " + only.Item.Id, ex); }
+        catch (Exception ex)
+        {
+            Log.Error("History: copy failed for " + only.Item.Id, ex);
+            UpdateState("Couldn't copy this capture. Details are in the log folder.");
+        }
     }
 
     private void Delete_Click(object sender, RoutedEventArgs e)
