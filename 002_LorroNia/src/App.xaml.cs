@@ -528,6 +528,9 @@ public partial class App : Application, LorroNia.Settings.ISettingsHost
 
     private void ReloadSettings()
     {
+        // The watcher also reports the app's own saves. Reloading one would swap in the file's
+        // copy and lose what was changed in _settings since it was written.
+        if (File.GetLastWriteTimeUtc(_settingsStore.FilePath) == _settingsStore.LastSavedUtc) return;
         // A file that fails to parse leaves the current _settings in place.
         if (!_settingsStore.TryReload(out var fresh, out var problem))
         {

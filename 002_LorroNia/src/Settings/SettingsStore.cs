@@ -20,6 +20,10 @@ public sealed class SettingsStore(string filePath)
 
     public string FilePath { get; } = filePath;
 
+    /// <summary>The file's write time after this store last saved it, so a reload can tell the
+    /// app's own saves from edits made elsewhere.</summary>
+    public DateTime LastSavedUtc { get; private set; }
+
     /// <summary>
     /// The saved settings, or the defaults when there is no file yet or it can't be read, so the
     /// app always starts.
@@ -40,6 +44,7 @@ public sealed class SettingsStore(string filePath)
         var temp = FilePath + ".tmp";
         File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
         File.Move(temp, FilePath, overwrite: true);
+        LastSavedUtc = File.GetLastWriteTimeUtc(FilePath);
     }
 
     /// <summary>
