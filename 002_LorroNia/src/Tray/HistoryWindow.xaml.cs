@@ -372,7 +372,11 @@ public partial class HistoryWindow : Window
             var effect = DragDrop.DoDragDrop(Thumbnails, data, DragDropEffects.Copy);
             Log.Info($"History: dragged {files.Count} capture(s) out ({effect})");
         }
-        catch (Exception ex) { Log.Error("History: drag out failed", ex); }
+        catch (Exception ex)
+        {
+            Log.Error("History: drag out failed", ex);
+            UpdateState("Couldn't drag the captures out. Details are in the log folder.");
+        }
     }
 
     // ------------------------------------------------------------------
