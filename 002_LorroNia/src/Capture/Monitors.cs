@@ -27,10 +27,10 @@ internal static class Monitors
             {
                 var r = info.rcMonitor;
                 // Falls back to 96 dpi when the query fails; only the X value is kept.
-                uint dx = NativeMethods.GetDpiForMonitor(handle, NativeMethods.MDT_EFFECTIVE_DPI, out uint dpiX, out _) == 0
+                uint dpi = NativeMethods.GetDpiForMonitor(handle, NativeMethods.MDT_EFFECTIVE_DPI, out uint dpiX, out _) == 0
                     ? dpiX : 96;
                 result.Add(new MonitorInfo(info.szDevice,
-                    PixelRect.FromEdges(r.Left, r.Top, r.Right, r.Bottom), dx,
+                    PixelRect.FromEdges(r.Left, r.Top, r.Right, r.Bottom), dpi,
                     (info.dwFlags & NativeMethods.MONITORINFOF_PRIMARY) != 0));
             }
             // True continues enumeration; a monitor whose info cannot be read is skipped.
