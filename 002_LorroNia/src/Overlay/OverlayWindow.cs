@@ -305,7 +305,7 @@ internal sealed class OverlaySession
     public bool OnKeyDown(Key key)
     {
         // Shift makes each arrow step 10 px instead of 1, e.g. Shift+Left moves by (-10, 0).
-        int step = IsKeyDown(0x10) ? 10 : 1; // shift
+        int step = IsKeyDown(NativeMethods.VK_SHIFT) ? 10 : 1;
 
         switch (key)
         {
@@ -375,7 +375,7 @@ internal sealed class OverlaySession
             return;
         }
         HoverTarget = TargetPicker.Pick(Mode, Cursor, _topLevelWindows, Monitors, Desktop,
-            hwnd => _browsers.TryGet(hwnd, out _), IsKeyDown(0x10)); // shift
+            hwnd => _browsers.TryGet(hwnd, out _), IsKeyDown(NativeMethods.VK_SHIFT));
     }
 
     private void CopyColour()
