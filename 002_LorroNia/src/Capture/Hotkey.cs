@@ -66,7 +66,7 @@ public readonly record struct HotkeyGesture(HotkeyModifiers Modifiers, uint Virt
             return VkSnapshot;
         // Digits map to D0-D9; Enum.TryParse would read them as raw enum values.
         if (text.Length == 1 && char.IsAsciiDigit(text[0]))
-            return (uint)KeyInterop.VirtualKeyFromKey((Key)(Key.D0 + (text[0] - '0')));
+            return (uint)KeyInterop.VirtualKeyFromKey(Key.D0 + (text[0] - '0'));
         // Multi-digit text such as "65" would parse as a raw enum value, so it is rejected.
         if (text.All(char.IsAsciiDigit)) return 0;
         // A lone modifier or Key.None is not a usable key.
