@@ -255,9 +255,9 @@ public sealed class EditorController
                 PlaceStep(_start);
                 break;
 
-            // A crop drag smaller than 3 units on either side counts as a click and restores the
+            // A crop drag smaller than MinSize on either side counts as a click and restores the
             // box as it was when the gesture began.
-            case Gesture.CropDrawing when CropDraft is { } c && (c.Width < 3 || c.Height < 3):
+            case Gesture.CropDrawing when CropDraft is { } c && (c.Width < MinSize || c.Height < MinSize):
                 CropDraft = _cropAtStart;   // a click, not a drag — nothing changes
                 break;
 
@@ -688,8 +688,7 @@ public sealed class EditorController
             case EditorTool.Outline:
             case EditorTool.Highlight:
             case EditorTool.Spotlight:
-            {
-                var rect = new RectShape
+                return new RectShape
                 {
                     Id = id,
                     Style = Tool switch
@@ -708,9 +707,6 @@ public sealed class EditorController
                         : style.Opacity,
                     CornerRadius = style.Rounded ? style.CornerRadius : 0,
                 };
-
-                return rect;
-            }
 
             default:
                 return null;
