@@ -50,7 +50,7 @@ internal sealed class OverlayPainter : IDisposable
         var bounds = monitor.Bounds;
         // The frame thickness is at least 1 device pixel and grows with the scale. For example, a
         // scale of 1.5 rounds to 2.
-        var accent = Math.Max(1, (int)Math.Round(scale));
+        var frame = Math.Max(1, (int)Math.Round(scale));
 
         var selection = _session.Selection;
         PixelRect? clear = null;
@@ -93,7 +93,7 @@ internal sealed class OverlayPainter : IDisposable
 
         string? hint = null;
         PixelRect hintBox = default;
-        PixelRect? cellsRegion = null;
+        PixelRect? magnifier = null;
         var placement = MagnifierLayout.ForScale(scale);
 
         if (bounds.Contains(_session.Cursor))
@@ -122,20 +122,20 @@ internal sealed class OverlayPainter : IDisposable
             if (_session.ShowMagnifier)
             {
                 var at = placement.Place(_session.Cursor, bounds);
-                cellsRegion = new PixelRect(at.X, at.Y, placement.Width, placement.Height);
+                magnifier = new PixelRect(at.X, at.Y, placement.Width, placement.Height);
             }
         }
 
         return new Layout(
             clear,
-            accent,
+            frame,
             locked,
             (int)Math.Round(8 * scale),
             size,
             label,
             hint,
             hintBox,
-            cellsRegion,
+            magnifier,
             placement,
             _session.Flash);
     }
@@ -208,7 +208,7 @@ internal sealed class OverlayPainter : IDisposable
     {
         // With no clear area, or none inside this client area, this is an empty rectangle. The
         // IsEmpty check below then skips the full-brightness copy.
-        var clear = layout.Clear?.Intersect(area) ?? default!;
+        var clear = layout.Clear?.Intersect(area) ?? default;
 
         // Layer 1: the whole screen, pre-dimmed. Layer 2: the selection region at full brightness.
         // Without a dimmed copy, the dim is blended over the full screen instead.
@@ -540,8 +540,8 @@ internal sealed class OverlayPainter : IDisposable
             {
                 // The frame and the full handle size are added on every side, so a repaint of this
                 // rectangle covers the frame and any handle.
-                var ir = Frame + HandleSize;
-                yield return PixelRect.FromEdges(c.X - ir, c.Y - ir, c.Right + ir, c.Bottom + ir);
+                var outset = Frame + HandleSize;
+                yield return PixelRect.FromEdges(c.X - outset, c.Y - outset, c.Right + outset, c.Bottom + outset);
             }
 
             if (Label is not null) yield return LabelBox;
