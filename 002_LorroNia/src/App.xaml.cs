@@ -21,7 +21,7 @@ public partial class App : Application, LorroNia.Settings.ISettingsHost
     private HotkeyService? _hotkey;
     private string _hotkeyText = "";
     private HistoryWindow? _history;
-    private Library.LibraryStore _library = null!;
+    private LibraryStore _library = null!;
     private FileSystemWatcher? _settingsWatcher;
     private OverlaySession? _overlay;
     private bool _captureDelayPending;

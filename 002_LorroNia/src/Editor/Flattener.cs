@@ -16,7 +16,7 @@ namespace LorroNia.Editor;
 public static class Flattener
 {
     /// <summary>Render the given shapes over the original.</summary>
-    public static BitmapSource Render(BitmapSource original, System.Collections.Generic.IReadOnlyList<Shape> shapes, PixelRect? crop)
+    public static BitmapSource Render(BitmapSource original, IReadOnlyList<Shape> shapes, PixelRect? crop)
         => Render(original, new EditorState(shapes.ToImmutableList(), crop));
 
     /// <summary>Render the set's annotations and its zoom over the original.</summary>
@@ -78,7 +78,7 @@ public static class Flattener
         return annotated;
     }
 
-    internal static BitmapSource BurnInRedactions(BitmapSource original, System.Collections.Generic.IReadOnlyList<RedactShape> redactions)
+    internal static BitmapSource BurnInRedactions(BitmapSource original, IReadOnlyList<RedactShape> redactions)
     {
         // Redaction works on pixel data directly, so it works on a 32bpp BGRA copy
         // rather than the capture's own format whatever that happens to be.
@@ -153,7 +153,7 @@ public static class Flattener
     {
         // Drawing needs an STA thread; when the caller is not on one, run the
         // work on a thread of its own and wait for it.
-        if (System.Threading.Thread.CurrentThread.GetApartmentState() == System.Threading.ApartmentState.STA)
+        if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
         {
             return work();
         }
@@ -161,8 +161,8 @@ public static class Flattener
         Exception? error = null;
         // Exceptions are caught on the worker so they can be rethrown on the caller's thread
         // instead of ending the process.
-        var thread = new System.Threading.Thread(() => { try { result = work(); } catch (Exception ex) { error = ex; } });
-        thread.SetApartmentState(System.Threading.ApartmentState.STA);
+        var thread = new Thread(() => { try { result = work(); } catch (Exception ex) { error = ex; } });
+        thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         // Blocks the caller until rendering finishes; the result is frozen, so it can be used from
         // the calling thread.

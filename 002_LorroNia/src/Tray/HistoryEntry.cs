@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Windows.Media;
 using LorroNia.Library;
 
 namespace LorroNia.Tray;
@@ -34,16 +35,16 @@ public sealed class HistoryEntry : INotifyPropertyChanged
     public string Details { get; }
     public string Tooltip { get; }
 
-    private System.Windows.Media.ImageSource? _thumbnail;
+    private ImageSource? _thumbnail;
 
     /// Loaded lazily, off the UI thread. Null until the bitmap has been decoded.
-    public System.Windows.Media.ImageSource? Thumbnail
+    public ImageSource? Thumbnail
     {
         get => _thumbnail;
         set { _thumbnail = value; PropertyChanged?.Invoke(this, new(nameof(Thumbnail))); }
     }
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>
     /// The group decides how much of the timestamp is shown. Today and Yesterday already carry the
