@@ -1,17 +1,6 @@
-using H.NotifyIcon;
-using System.Text.Json;
-using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using LorroNia.Tray;
-using LorroNia.Capture;
 using LorroNia.Infrastructure;
 using LorroNia.Settings;
-using LorroNia.Library;
-using LorroNia.Licensing;
 using Velopack;
-using WpfApplication = System.Windows.Application;
 
 namespace LorroNia;
 
@@ -39,8 +28,7 @@ public static class Program
     {
         // The settings are saved first, so the stored StartWithWindows flag agrees with the OS
         // registration that follows.
-        var path = AppPaths.SettingsFile;
-        var store = new SettingsStore(path);
+        var store = new SettingsStore(AppPaths.SettingsFile);
         var settings = store.Load();
         settings.StartWithWindows = true;
         store.Save(settings);
