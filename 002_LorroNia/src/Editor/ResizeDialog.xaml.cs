@@ -105,13 +105,12 @@ public partial class ResizeDialog : Window
 
     private void ShowResult()
     {
-        var scale = Scale;
         // The range allowed is 1% to 1000%; outside it OK is disabled, while the boxes keep
         // showing the typed value.
-        var valid = scale >= 0.01 && scale <= 10;
+        var valid = Scale >= 0.01 && Scale <= 10;
         OkButton.IsEnabled = valid;
         ResultText.Text = valid
-            ? $"Saved images will be {Math.Max(1, (int)Math.Round(_baseWidth * scale))} × {Math.Max(1, (int)Math.Round(_baseHeight * scale))} px."
+            ? $"Saved images will be {Math.Max(1, (int)Math.Round(_baseWidth * Scale))} × {Math.Max(1, (int)Math.Round(_baseHeight * Scale))} px."
             : "Choose between 1% and 1000%.";
     }
 
