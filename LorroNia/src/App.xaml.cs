@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using LorroNia.Capture;
 using LorroNia.Editor;
@@ -371,7 +373,7 @@ public partial class App : Application, LorroNia.Settings.ISettingsHost
         _history.BringToFront();
     }
 
-    private void OpenCapture(LibraryItem item, System.Windows.Media.Imaging.BitmapSource? image = null)
+    private void OpenCapture(LibraryItem item, BitmapSource? image = null)
     {
         // One editor per item. A second open request brings the existing editor forward rather
         // than loading the capture twice.
@@ -399,7 +401,7 @@ public partial class App : Application, LorroNia.Settings.ISettingsHost
         }
     }
 
-    private void SaveToolStyle(EditorTool tool, Editor.ToolStyle style)
+    private void SaveToolStyle(EditorTool tool, ToolStyle style)
     {
         _settings.ToolStyles[tool.ToString()] = style;
         // Restarting the timer on every call means the save happens 600 ms after the last slider
@@ -493,13 +495,13 @@ public partial class App : Application, LorroNia.Settings.ISettingsHost
             FileNaming.Preview(_settings.SaveFolder, _settings.FileNamePattern, DateTimeOffset.Now));
     }
 
-    private static System.Windows.Media.Imaging.BitmapSource SmallThumbnail(System.Windows.Media.Imaging.BitmapSource source)
+    private static BitmapSource SmallThumbnail(BitmapSource source)
     {
         // The thumbnail fits within 192 × 128 and is never enlarged. Example: 1920 × 1080 gives
         // min(0.1, 0.1185) = 0.1, so 192 × 108.
         var scale = Math.Min(1.0, Math.Min(192.0 / source.PixelWidth, 128.0 / source.PixelHeight));
-        var small = new System.Windows.Media.Imaging.WriteableBitmap(
-            new System.Windows.Media.Imaging.TransformedBitmap(source, new System.Windows.Media.ScaleTransform(scale, scale)));
+        var small = new WriteableBitmap(
+            new TransformedBitmap(source, new ScaleTransform(scale, scale)));
         // Frozen so the toast can use it on any thread.
         small.Freeze();
         return small;
